@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
+{
+    public class PointCompression
+    {
+        /// <summary>
+        /// Each character stands for 6 bits: the low 5 carry data and the value 32 marks that more
+        /// characters follow.
+        /// </summary>
+        private static readonly string safeCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789_-";
+
+        public static List<Location> Decode(string encodedValue)
+        {
+            List<Location> locations = new List<Location>();
+            int index = 0, xValue = 0, yValue = 0;
+
+            // Any malformed input, whether a truncated value or an unknown character, returns null
+            // rather than a partial list.
+            while (index < encodedValue.Length)
+            {
+                long collector = 0;
+                int shift = 0, int1, int2;
+
+                while (true)
+                {
+                    if (index >= encodedValue.Length) return null;
+
+                    int digit = safeCharacters.IndexOf(encodedValue[index++]);
+                    if (digit == -1) return null;
+                    collector |= ((long)digit & 31) << shift;
+                    shift += 5;
+
+                    if (digit < 32) break;
+                }
+
+                // Inverts the pairing (a+b)(a+b+1)/2 + b used by Encode, recovering both deltas
+                // from one number.
+                int1 = (int)((Math.Sqrt((double)(8L * collector + 5)) - 1) / 2);
+                collector -= ((long)int1) * (int1 + 1) / 2;
+
+                int2 = (int)collector;
+                int1 = int1 - int2;
+
+                // Zigzag decoding maps 0, 1, 2, 3 to 0, -1, 1, -2.
+                int1 = (int1 >> 1) ^ (-(int1 & 1));
+                int2 = (int2 >> 1) ^ (-(int2 & 1));
+
+                yValue += int1;
+                xValue += int2;
+
+                // Values are fixed point at 1e-5 degrees, so about five decimal places survive a
+                // round trip.
+                locations.Add(new Location(xValue * 0.00001, yValue * 0.00001));
+            }
+
+            return locations;
+        }
+
+        public static string Encode(List<Location> locations)
+        {
+            int xValue = 0, yValue = 0;
+            StringBuilder builder = new StringBuilder();
+
+            foreach (Location location in locations)
+            {
+                // Each point is stored as a delta from the one before, which keeps the numbers
+                // small.
+                int x = (int)Math.Round(location.Latitude * 100000), y = (int)Math.Round(location.Longitude * 100000);
+                long value = x - xValue, value1 = y - yValue;
+
+                xValue = x;
+                yValue = y;
+
+                value = value << 1 ^ value >> 31;
+                value1 = value1 << 1 ^ value1 >> 31;
+
+                long collector1 = ((value + value1) * (value + value1 + 1) / 2) + value;
+                // A pair of zero deltas gives zero here and writes no characters, so a repeated
+                // point disappears from the output.
+                while (collector1 > 0)
+                {
+                    int collector2 = (int)(collector1 & 31);
+                    collector1 = (collector1 - collector2) / 32;
+                    if (collector1 > 0) collector2 += 32;
+                    builder.Append(safeCharacters[collector2]);
+                }
+            }
+
+            return builder.ToString();
+        }
+
+    }
+}
