@@ -78,15 +78,15 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
                 value1 = value1 << 1 ^ value1 >> 31;
 
                 long collector1 = ((value + value1) * (value + value1 + 1) / 2) + value;
-                // A pair of zero deltas gives zero here and writes no characters, so a repeated
-                // point disappears from the output.
-                while (collector1 > 0)
+                // At least one character is written, so a pair of zero deltas (a repeated point,
+                // or a first point at 0, 0) still reads back as a point.
+                do
                 {
                     int collector2 = (int)(collector1 & 31);
                     collector1 = (collector1 - collector2) / 32;
                     if (collector1 > 0) collector2 += 32;
                     builder.Append(safeCharacters[collector2]);
-                }
+                } while (collector1 > 0);
             }
 
             return builder.ToString();
