@@ -1,6 +1,7 @@
 // Stands in for Dataverse: runs one plug-in step from a step file, as the platform would, and
 // prints the Target after the step, the output parameters, every stored record and the trace.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -43,7 +44,7 @@ namespace Dataverse
                 foreach (var attribute in entity.Value.EnumerateObject())
                 {
                     if (!service.OptionSets.TryGetValue(entity.Name, out var attributes))
-                        service.OptionSets[entity.Name] = attributes = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<int, string>>();
+                        service.OptionSets[entity.Name] = attributes = new Dictionary<string, Dictionary<int, string>>();
                     attributes[attribute.Name] = attribute.Value.EnumerateObject().ToDictionary(option => int.Parse(option.Name, CultureInfo.InvariantCulture), option => option.Value.GetString());
                 }
             if (step.TryGetProperty("geocodes", out var geocodes))
