@@ -102,7 +102,7 @@ namespace Dataverse
         /// <summary>
         /// An entity is an object of attributes; "id" is its id, defaulting to the given one.
         /// </summary>
-        public static Entity ReadEntity(string logicalName, JsonElement json, Guid id)
+        private static Entity ReadEntity(string logicalName, JsonElement json, Guid id)
         {
             var entity = new Entity(logicalName, json.TryGetProperty("id", out var idJson) ? idJson.GetGuid() : id);
             foreach (var attribute in json.EnumerateObject().Where(attribute => attribute.Name != "id"))
@@ -114,7 +114,7 @@ namespace Dataverse
         /// A string, a number (a double), true/false, null, {"option": N}, {"ref": "LOGICALNAME",
         /// "id": "GUID", "name": "optional"} or {"date": "ISO 8601"} (UTC).
         /// </summary>
-        public static object ReadValue(JsonElement json)
+        private static object ReadValue(JsonElement json)
         {
             switch (json.ValueKind)
             {
