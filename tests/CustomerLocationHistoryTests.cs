@@ -71,5 +71,15 @@ namespace TORLANOR.ZENVETO.Plugins.Tests
 
             Assert.Equal("NO LOCATION", target["torlanor_name"]);
         }
+
+        [Fact]
+        public void UpdateHistoryItemName_UpdateWithoutLocationKeepsName()
+        {
+            var target = new Entity(History) { ["statuscode"] = new OptionSetValue(Current) };
+
+            For("Update", target).Run<UpdateHistoryItemName>();
+
+            Assert.False(target.Contains("torlanor_name"));
+        }
     }
 }

@@ -171,10 +171,12 @@ namespace TORLANOR.ZENVETO.Plugins.Tests
         [Fact]
         public void RequireGeographicPlace_RefusesPlaceWithoutGeographicPlace()
         {
-            var error = Assert.Throws<InvalidPluginExecutionException>(() => For("Update", new Entity("torlanor_place")).Run<RequireGeographicPlace>());
+            var error = Assert.Throws<InvalidPluginExecutionException>(() => For("Create", new Entity("torlanor_place")).Run<RequireGeographicPlace>());
 
             Assert.Equal("Place should always have Geographic Place assigned", error.Message);
+            Assert.Throws<InvalidPluginExecutionException>(() => For("Update", new Entity("torlanor_place") { ["torlanor_geographicplace"] = null }).Run<RequireGeographicPlace>());
             For("Create", new Entity("torlanor_place") { ["torlanor_geographicplace"] = Ref("torlanor_geographicplace", Guid.NewGuid()) }).Run<RequireGeographicPlace>();
+            For("Update", new Entity("torlanor_place") { ["torlanor_name"] = "Home" }).Run<RequireGeographicPlace>();
         }
 
         [Theory]

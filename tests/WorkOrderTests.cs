@@ -33,6 +33,19 @@ namespace TORLANOR.ZENVETO.Plugins.Tests
         }
 
         [Fact]
+        public void UpdateLocationDetails_AddressWithoutStreetNameIsStillCopied()
+        {
+            var target = WorkOrder();
+            var address = new Entity("torlanor_geographicaddress", addressId) { ["torlanor_name"] = "Lot 7", ["torlanor_streetnr"] = "7", ["torlanor_city"] = "Springfield" };
+
+            For("Create", target, Place("torlanor_geographicaddress", addressId), address).Run<UpdateLocationDetails>();
+
+            Assert.Equal("7 ", target["msdyn_address1"]);
+            Assert.Equal("Springfield", target["msdyn_city"]);
+            Assert.Null(target["msdyn_address2"]);
+        }
+
+        [Fact]
         public void UpdateLocationDetails_CopiesLocationAndClearsAddressFields()
         {
             var target = WorkOrder();

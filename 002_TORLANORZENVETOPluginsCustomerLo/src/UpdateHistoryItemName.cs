@@ -42,10 +42,11 @@ namespace TORLANOR.ZENVETO.Plugins.CustomerLocationHistory
             if (crm.Context.InputParameters.Contains("Target") && crm.Context.InputParameters["Target"] is Entity)
             {
                 Entity target = (Entity)crm.Context.InputParameters["Target"];
+                // An update that does not touch the location keeps the name it has.
+                if (crm.Context.MessageName.Equals("Update") && !target.Contains("torlanor_location")) return;
+
                 EntityReference locationRef = target.GetAttributeValue<EntityReference>("torlanor_location");
-                // On an update that does not touch the location, the Target lacks it and the name
-                // is reset to the no-location text. A found place with no name leaves the name
-                // null.
+                // A found place with no name leaves the name null.
                 target["torlanor_name"] = locationRef != null
                     ? crm.SystemService.Retrieve("torlanor_place", locationRef.Id, new Microsoft.Xrm.Sdk.Query.ColumnSet("torlanor_name"))?.GetAttributeValue<string>("torlanor_name")
                     : Constants.NoLocationName;

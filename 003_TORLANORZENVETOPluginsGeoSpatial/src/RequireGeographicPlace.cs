@@ -39,10 +39,10 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial
                 Entity target = (Entity)crm.Context.InputParameters["Target"];
 
                 // Only the target is read, with no pre-image. An Update that does not touch this
-                // attribute is therefore rejected too.
+                // attribute keeps the reference the place has, so only one that clears it is rejected.
                 EntityReference geographicPlace = target.GetAttributeValue<EntityReference>("torlanor_geographicplace");
 
-                if (geographicPlace == null)
+                if (geographicPlace == null && (crm.Context.MessageName.Equals("Create") || target.Contains("torlanor_geographicplace")))
                 {
                     throw new InvalidPluginExecutionException("Place should always have Geographic Place assigned");
                 }

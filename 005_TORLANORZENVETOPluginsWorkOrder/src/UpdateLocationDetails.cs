@@ -79,8 +79,8 @@ namespace TORLANOR.ZENVETO.Plugins.WorkOrder
         {
             target["msdyn_addressname"] = geographicAddress.GetAttributeValue<string>("torlanor_name");
             // For example, streetnr "12" and streetname "Main St " give "12 Main St". A null
-            // streetnr yields a leading space, as in " Main St".
-            target["msdyn_address1"] = String.Format("{0} {1}", geographicAddress.GetAttributeValue<string>("torlanor_streetnr"), geographicAddress.GetAttributeValue<string>("torlanor_streetname").Trim());
+            // streetnr yields a leading space, as in " Main St", and a null streetname a trailing one.
+            target["msdyn_address1"] = String.Format("{0} {1}", geographicAddress.GetAttributeValue<string>("torlanor_streetnr"), geographicAddress.GetAttributeValue<string>("torlanor_streetname")?.Trim());
             // Lines 2 and 3 are cleared so that values from an earlier address do not linger
             // beside the new one.
             target["msdyn_address2"] = null;
