@@ -22,12 +22,13 @@ namespace TORLANOR.ZENVETO.Plugins.Account
             }
             catch (Exception ex)
             {
-                // Errors are only traced, never rethrown, so a failure here does not roll back the
-                // account save.
+                // Errors are traced, then rethrown, so a failure here rolls back the account save
+                // with the history rows already written.
                 crm.Tracing.Trace("ERROR: {0} ({1}){2}",
                     ex.Message,
                     ex.GetType().ToString(),
                     ex.InnerException != null ? $". Inner Exception: {ex.InnerException.Message} ({ex.InnerException.GetType().ToString()})" : "");
+                throw new InvalidPluginExecutionException(ex.Message, ex);
             }
         }
 

@@ -8,7 +8,8 @@ namespace TORLANOR.ZENVETO.Plugins.CustomerLocationHistory
 {
     /// <summary>
     /// When a history record turns current, stamps its move-in date, retires the account's other
-    /// current record and points the account at the new location. Errors are traced, not rethrown.
+    /// current record and points the account at the new location. Errors are traced, then rethrown
+    /// so the save rolls back.
     /// </summary>
     public class ProcessStatusUpdate : IPlugin
     {
@@ -22,6 +23,7 @@ namespace TORLANOR.ZENVETO.Plugins.CustomerLocationHistory
             catch (Exception ex)
             {
                 crm.Tracing.Trace("ERROR: {0} ({1}){2}", ex.Message, ex.GetType(), ex.InnerException != null ? ". Inner Exception: " + ex.InnerException.Message + " (" + ex.InnerException.GetType() + ")" : "");
+                throw new InvalidPluginExecutionException(ex.Message, ex);
             }
         }
 
