@@ -38,7 +38,7 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
         {
             Mappings = new List<AddressMapping>() {
                 new AddressMapping(
-                    type: GeographicAddressType.NorhthAmericaAddress,
+                    type: GeographicAddressType.NorthAmericaAddress,
                     attributes: new List<AddressField>(){
                         new AddressField("torlanor_streetnr","",""),
                         new AddressField("torlanor_streetnrsuffix","",""),

@@ -6,7 +6,7 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
     internal enum GeographicAddressType
     {
         Default = -1,
-        NorhthAmericaAddress = 964820004,
+        NorthAmericaAddress = 964820004,
         UkAddress = 964820005,
     }
 
