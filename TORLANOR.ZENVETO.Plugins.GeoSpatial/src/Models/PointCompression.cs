@@ -22,7 +22,7 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
             while (index < encodedValue.Length)
             {
                 long collector = 0;
-                int shift = 0, int1, int2;
+                int shift = 0, yDelta, xDelta;
 
                 while (true)
                 {
@@ -38,18 +38,18 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
 
                 // Inverts the pairing (a+b)(a+b+1)/2 + b used by Encode, recovering both deltas
                 // from one number.
-                int1 = (int)((Math.Sqrt((double)(8L * collector + 5)) - 1) / 2);
-                collector -= ((long)int1) * (int1 + 1) / 2;
+                yDelta = (int)((Math.Sqrt(8L * collector + 5) - 1) / 2);
+                collector -= ((long)yDelta) * (yDelta + 1) / 2;
 
-                int2 = (int)collector;
-                int1 = int1 - int2;
+                xDelta = (int)collector;
+                yDelta = yDelta - xDelta;
 
                 // Zigzag decoding maps 0, 1, 2, 3 to 0, -1, 1, -2.
-                int1 = (int1 >> 1) ^ (-(int1 & 1));
-                int2 = (int2 >> 1) ^ (-(int2 & 1));
+                yDelta = (yDelta >> 1) ^ (-(yDelta & 1));
+                xDelta = (xDelta >> 1) ^ (-(xDelta & 1));
 
-                yValue += int1;
-                xValue += int2;
+                yValue += yDelta;
+                xValue += xDelta;
 
                 // Values are fixed point at 1e-5 degrees, so about five decimal places survive a
                 // round trip.
@@ -69,24 +69,24 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial.Models
                 // Each point is stored as a delta from the one before, which keeps the numbers
                 // small.
                 int x = (int)Math.Round(location.Latitude * 100000), y = (int)Math.Round(location.Longitude * 100000);
-                long value = x - xValue, value1 = y - yValue;
+                long xDelta = x - xValue, yDelta = y - yValue;
 
                 xValue = x;
                 yValue = y;
 
-                value = value << 1 ^ value >> 31;
-                value1 = value1 << 1 ^ value1 >> 31;
+                xDelta = xDelta << 1 ^ xDelta >> 31;
+                yDelta = yDelta << 1 ^ yDelta >> 31;
 
-                long collector1 = ((value + value1) * (value + value1 + 1) / 2) + value;
+                long collector = ((xDelta + yDelta) * (xDelta + yDelta + 1) / 2) + xDelta;
                 // At least one character is written, so a pair of zero deltas (a repeated point,
                 // or a first point at 0, 0) still reads back as a point.
                 do
                 {
-                    int collector2 = (int)(collector1 & 31);
-                    collector1 = (collector1 - collector2) / 32;
-                    if (collector1 > 0) collector2 += 32;
-                    builder.Append(safeCharacters[collector2]);
-                } while (collector1 > 0);
+                    int digit = (int)(collector & 31);
+                    collector = (collector - digit) / 32;
+                    if (collector > 0) digit += 32;
+                    builder.Append(safeCharacters[digit]);
+                } while (collector > 0);
             }
 
             return builder.ToString();
