@@ -27,15 +27,15 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial
             // geocoding message with the same parameter names.
             if (crm.Context.MessageName.Equals("torlanor_GeocodeAddress"))
             {
-                var _geocodeActionRequest = new OrganizationRequest("msdyn_GeocodeAddress");
+                var geocodeRequest = new OrganizationRequest("msdyn_GeocodeAddress");
                 // A missing parameter throws here, but a present null is sent as a single space.
-                _geocodeActionRequest.Parameters.Add("Line1", crm.Context.InputParameters["Line1"] ?? " ");
-                _geocodeActionRequest.Parameters.Add("City", crm.Context.InputParameters["City"] ?? " ");
-                _geocodeActionRequest.Parameters.Add("StateOrProvince", crm.Context.InputParameters["StateOrProvince"] ?? " ");
-                _geocodeActionRequest.Parameters.Add("PostalCode", crm.Context.InputParameters["PostalCode"] ?? " ");
-                _geocodeActionRequest.Parameters.Add("Country", crm.Context.InputParameters["Country"] ?? " ");
+                geocodeRequest.Parameters.Add("Line1", crm.Context.InputParameters["Line1"] ?? " ");
+                geocodeRequest.Parameters.Add("City", crm.Context.InputParameters["City"] ?? " ");
+                geocodeRequest.Parameters.Add("StateOrProvince", crm.Context.InputParameters["StateOrProvince"] ?? " ");
+                geocodeRequest.Parameters.Add("PostalCode", crm.Context.InputParameters["PostalCode"] ?? " ");
+                geocodeRequest.Parameters.Add("Country", crm.Context.InputParameters["Country"] ?? " ");
              
-                var result = crm.Service.Execute(_geocodeActionRequest);
+                var result = crm.Service.Execute(geocodeRequest);
 
                 // Outputs are copied only when the service returned them, so callers must handle
                 // absent coordinates.

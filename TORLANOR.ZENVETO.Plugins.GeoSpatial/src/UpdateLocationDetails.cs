@@ -72,9 +72,9 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial
             if (geographicLocation == null)
                 return;
 
-            var queryByAttribute = new QueryExpression("torlanor_geographicpoint");
-            queryByAttribute.ColumnSet = new ColumnSet("torlanor_x", "torlanor_y");
-            queryByAttribute.Criteria = new FilterExpression(LogicalOperator.And)
+            var query = new QueryExpression("torlanor_geographicpoint");
+            query.ColumnSet = new ColumnSet("torlanor_x", "torlanor_y");
+            query.Criteria = new FilterExpression(LogicalOperator.And)
             {
                 Conditions =
                 {
@@ -84,9 +84,9 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial
                     new ConditionExpression("torlanor_pointnumber", ConditionOperator.NotNull)
                 }
             };
-            queryByAttribute.Orders.Add(new OrderExpression("torlanor_pointnumber", OrderType.Ascending));
+            query.Orders.Add(new OrderExpression("torlanor_pointnumber", OrderType.Ascending));
 
-            var points = crm.Service.RetrieveMultiple(queryByAttribute);
+            var points = crm.Service.RetrieveMultiple(query);
 
             // x is taken as latitude and y as longitude.
             var pointsList = points.Entities.Select(etn => new Location(etn.GetAttributeValue<double>("torlanor_x"), etn.GetAttributeValue<double>("torlanor_y"))).ToList();

@@ -57,14 +57,14 @@ namespace TORLANOR.ZENVETO.Plugins.Opportunity
                 var lead = crm.Service.Retrieve("lead", leadReference.Id, new ColumnSet(Constants.OriginatingLeadColumns));
                 if (lead != null)
                 {
-                    var geographicPlace = lead.GetAttributeValue<EntityReference>("torlanor_geographicaddress");
+                    var geographicAddress = lead.GetAttributeValue<EntityReference>("torlanor_geographicaddress");
 
-                    if (geographicPlace != null)
+                    if (geographicAddress != null)
                     {
                         var query = new QueryExpression("torlanor_geographicplace")
                         {
                             ColumnSet = new ColumnSet(false),
-                            Criteria = { Conditions = { new ConditionExpression("torlanor_geographicaddress", ConditionOperator.Equal, geographicPlace.Id) } }
+                            Criteria = { Conditions = { new ConditionExpression("torlanor_geographicaddress", ConditionOperator.Equal, geographicAddress.Id) } }
                         };
 
                         // Only the first match is used; if several places share the address, which
@@ -78,12 +78,12 @@ namespace TORLANOR.ZENVETO.Plugins.Opportunity
                         }
                         else
                         {
-                            var newGeographic = new Entity("torlanor_geographicplace");
-                            newGeographic["torlanor_geographicaddress"] = geographicPlace;
+                            var newGeographicPlace = new Entity("torlanor_geographicplace");
+                            newGeographicPlace["torlanor_geographicaddress"] = geographicAddress;
                             // The place is created even if the opportunity save later fails,
                             // unless the step runs inside the same transaction.
-                            newGeographic.Id = crm.Service.Create(newGeographic);
-                            target["torlanor_geographicplace"] = newGeographic.ToEntityReference();
+                            newGeographicPlace.Id = crm.Service.Create(newGeographicPlace);
+                            target["torlanor_geographicplace"] = newGeographicPlace.ToEntityReference();
                         }
                     }
                 }
