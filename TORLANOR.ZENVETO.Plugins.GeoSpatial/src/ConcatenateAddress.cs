@@ -56,9 +56,9 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial
 
                 //append all of the address attributes to the name field
                 StringBuilder sb = new StringBuilder();
-                // A missing type becomes -1 and falls back to the Default mapping, which must
+                // A missing type becomes Default and takes the Default mapping, which must
                 // exist, otherwise order is null.
-                int type = GetValue<OptionSetValue>("torlanor_type", target, image)?.Value ?? -1;
+                int type = GetValue<OptionSetValue>("torlanor_type", target, image)?.Value ?? (int)GeographicAddressType.Default;
                 AddressMapping order = Constants.defaultAddressFormatMapping.Mappings.Any(el => (int)el.Type == type) ? Constants.defaultAddressFormatMapping.Mappings.Where(el => (int)el.Type == type).FirstOrDefault()
                     : Constants.defaultAddressFormatMapping.Mappings.Where(el => el.Type == GeographicAddressType.Default).FirstOrDefault();
                 foreach (AddressField model in order.AddressAttributes)

@@ -106,9 +106,8 @@ namespace TORLANOR.ZENVETO.Plugins.GeoSpatial
                 //append all of the sub-address attributes to the name field
                 StringBuilder sb = new StringBuilder();
                 
-                // A missing type becomes -1, which matches no mapping, so the Default mapping is
-                // used.
-                int type = GetValue<OptionSetValue>("torlanor_geographicsubaddresstype", target, image)?.Value ?? -1;
+                // A missing type becomes Default, so the Default mapping is used.
+                int type = GetValue<OptionSetValue>("torlanor_geographicsubaddresstype", target, image)?.Value ?? (int)GeographicSubAddressType.Default;
                 // The Default mapping must exist in the constants; otherwise order is null and the
                 // loop below throws.
                 SubAddressMapping order = Constants.defaultSubAddressFormatMapping.Mappings.Any(el => (int)el.Type == type) ? Constants.defaultSubAddressFormatMapping.Mappings.Where(el => (int)el.Type == type).FirstOrDefault()
